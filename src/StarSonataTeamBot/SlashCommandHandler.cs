@@ -2,6 +2,7 @@ using Discord.WebSocket;
 using Discord;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StarSonataTeamBot.Configuration;
 
 using System;
 using System.Collections.Generic;
