@@ -1,4 +1,5 @@
 using Discord;
+using Discord.Net.Rest;
 using Discord.WebSocket;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -670,6 +671,14 @@ namespace StarSonataTeamBot
                 GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent,
                 LogLevel = LogSeverity.Info
             };
+            if (!string.IsNullOrEmpty(configSettings.DiscordGatewayUrl))
+            {
+                discordConfig.GatewayHost = configSettings.DiscordGatewayUrl;
+            }
+            if (!string.IsNullOrEmpty(configSettings.DiscordApiUrl))
+            {
+                discordConfig.RestClientProvider = _ => DefaultRestClientProvider.Instance(configSettings.DiscordApiUrl);
+            }
 
             return discordConfig;
         }

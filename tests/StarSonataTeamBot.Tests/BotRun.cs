@@ -59,10 +59,13 @@ public sealed class BotRun : IDisposable
     public string Message(ulong channel, string content, ulong user = 2002, string globalName = "Dave") =>
         Send("/user/message", new JsonObject { ["user"] = user, ["name"] = "dave", ["globalName"] = globalName, ["channel"] = channel, ["content"] = content });
 
-    public string Messages(ulong channel) => http.GetStringAsync($"http://127.0.0.1:{DiscordPort}/user/channels/{channel}/messages").Result;
+    public string Messages(ulong channel) => Relaxed(http.GetStringAsync($"http://127.0.0.1:{DiscordPort}/user/channels/{channel}/messages").Result);
 
     string Send(string route, JsonObject body) =>
-        http.PostAsync($"http://127.0.0.1:{DiscordPort}{route}", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+        Relaxed(http.PostAsync($"http://127.0.0.1:{DiscordPort}{route}", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+
+    // The JSON text with only quotes, backslashes and control characters escaped.
+    static string Relaxed(string json) => JsonNode.Parse(json).ToJsonString(new System.Text.Json.JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 
     // A player logged into the game stand-in; what it hears is kept in heard, as "channel username: text".
     public StarSonataApi.StarSonataApi Player(List<string> heard, string user = "player")
