@@ -74,7 +74,7 @@ namespace StarSonataTeamBot
         readonly SemaphoreSlim loginSemaphore = new SemaphoreSlim(1);
 
 
-        bool canRun;
+        bool canRun = true;
         bool skippedSpam;
         private Dictionary<string, DateTime> lastSentTimes = new Dictionary<string, DateTime>();
 
@@ -182,9 +182,6 @@ namespace StarSonataTeamBot
             ssApi.SetServerUrl(settings.ServerUrl);
             ssApi.Initialise();
 
-            var loginTask = TryGameLoginAsync(ssApi, client, settings);
-            await loginTask;
-
             client.MessageReceived += async message =>
             {
                 if (message.Author.Id == client.CurrentUser.Id)
@@ -289,6 +286,9 @@ namespace StarSonataTeamBot
         }
 
     });
+
+            var loginTask = TryGameLoginAsync(ssApi, client, settings);
+            await loginTask;
 
             await LoopingCode();
             await Task.Delay(-1);
