@@ -2,7 +2,7 @@ using Xunit;
 
 namespace StarSonataTeamBot.Tests;
 
-public class GameLoginTests
+public class GameConnectionTests
 {
     [Fact]
     public void AWrongPasswordIsReportedAndTriedAgain()
