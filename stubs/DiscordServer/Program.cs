@@ -43,8 +43,8 @@ app.Map("/gateway", async context =>
                 await session.Send(new JsonObject { ["op"] = 11 });
                 break;
             case 2:
-                var token = (string)payload["d"]["token"];
-                var id = Encoding.UTF8.GetString(Convert.FromBase64String(token.Split('.')[0].PadRight((token.Split('.')[0].Length + 3) / 4 * 4, '=')));
+                var userPart = ((string)payload["d"]["token"]).Split('.')[0];
+                var id = Encoding.UTF8.GetString(Convert.FromBase64String(userPart.PadRight((userPart.Length + 3) / 4 * 4, '=')));
                 botUser = User(ulong.Parse(id), "TeamBot");
                 botUser["bot"] = true;
                 gateway = session;

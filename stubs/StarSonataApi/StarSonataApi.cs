@@ -51,7 +51,7 @@ namespace StarSonataApi
             var reader = new StreamReader(stream);
             writer = new StreamWriter(stream) { AutoFlush = true };
 
-            Write(new JsonObject { ["type"] = "login", ["username"] = username, ["password"] = password });
+            writer.WriteLine(new JsonObject { ["type"] = "login", ["username"] = username, ["password"] = password }.ToJsonString());
             var reply = JsonNode.Parse(await reader.ReadLineAsync() ?? "{}");
             if ((string)reply["type"] != "login" || reply["ok"]?.GetValue<bool>() != true)
             {
@@ -75,7 +75,7 @@ namespace StarSonataApi
 
         private void Write(JsonObject message)
         {
-            if (writer == null || (!IsConnected && (string)message["type"] != "login"))
+            if (!IsConnected)
             {
                 throw new InvalidOperationException("Not connected to the game server.");
             }

@@ -23,7 +23,6 @@ public sealed class BotRun : IDisposable
     public readonly int GamePort = FreePort(), DiscordPort = FreePort();
     public ChildProcess Bot, Game, Discord;
     readonly HttpClient http = new();
-    readonly List<StarSonataApi.StarSonataApi> players = new();
 
     public BotRun()
     {
@@ -85,7 +84,6 @@ public sealed class BotRun : IDisposable
         });
         player.TryLoginAsync(user, "pw").Wait();
         Assert.True(player.IsConnected);
-        players.Add(player);
         return player;
     }
 
