@@ -9,6 +9,11 @@ public sealed class SlashBot : IDisposable
 
     public SlashBot()
     {
+        // The output folder's own data files change when the bot is run there by hand: these tests start from empty lists.
+        foreach (var file in new[] { "TeamGalaxies.json", "stellas.json", "cyborgs.json" })
+        {
+            Run.WriteFile(file, "[]");
+        }
         Run.WriteFile("augstats.json", """[{"Name":"Alpha Aug","Statistics":{"Damage":"10%"}},{"Name":"ALPHA Boost","Statistics":{"Speed":"5%"}},{"Name":"Beta Aug","Statistics":{"Shield":"3%"}}]""");
         Run.WriteFile("TeamCharacters.json", """[{"MainCharacterName":"Bob","DiscordID":2001,"AltCharacters":["BobAlt","BobTrader",""]}]""");
         Run.WriteFile("ubers.json", """[{"Name":"Sputty Major","Location":"DG 1"},{"Name":"Sputty Minor","Location":"DG 2"},{"Name":"Watt","Location":"DG 3"}]""");
