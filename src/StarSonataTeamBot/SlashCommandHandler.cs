@@ -1087,6 +1087,12 @@ namespace StarSonataTeamBot
             {
                 string ownerName = (string)command.Data.Options.First().Value;
 
+                if (!_settings.DiscordAdminUsers.Contains(command.User.Id))
+                {
+                    await command.RespondAsync("This is an admin-only command!", ephemeral: true);
+                    return;
+                }
+
                 // Acknowledge the command immediately
                 await command.DeferAsync();
 

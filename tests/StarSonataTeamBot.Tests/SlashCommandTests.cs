@@ -100,6 +100,8 @@ public class SlashCommandTests(SlashBot bot) : IClassFixture<SlashBot>
         Assert.DoesNotContain("Alpha Prime", run.ReadFile("TeamGalaxies.json"));
         Assert.Contains("No player by that name found on the list", run.Command("listgals", new { owner = "nobody" }));
 
+        Assert.Contains("This is an admin-only command!", run.Command("adminremoveowner", new { name = "carol" }, user: 2002));
+        Assert.Contains("Carol", run.ReadFile("TeamGalaxies.json"));
         Assert.Contains("Owner removed!", run.Command("adminremoveowner", new { name = "carol" }));
         Assert.Contains("Owner not found.", run.Command("adminremoveowner", new { name = "carol" }));
         Assert.DoesNotContain("Carol", run.ReadFile("TeamGalaxies.json"));
