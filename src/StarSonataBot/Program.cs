@@ -290,7 +290,10 @@ namespace StarSonataTeamBot
             var loginTask = TryGameLoginAsync(ssApi, client, settings);
             await loginTask;
 
-            await LoopingCode();
+            if (settings.AutoReconnect)
+            {
+                await LoopingCode();
+            }
             await Task.Delay(-1);
         }
 

@@ -107,6 +107,11 @@ public sealed class BotRun : IDisposable
 
     public void Dispose()
     {
+        // A bot that restarted itself is no child of the test's: it is found by its working folder.
+        foreach (var process in Directory.GetDirectories("/proc").Where(d => new DirectoryInfo(d + "/cwd").Exists && new DirectoryInfo(d + "/cwd").LinkTarget == Folder))
+        {
+            Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill();
+        }
         foreach (var child in new[] { Bot, Game, Discord })
         {
             child?.Dispose();

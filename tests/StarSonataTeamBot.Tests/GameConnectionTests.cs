@@ -30,22 +30,22 @@ public class GameConnectionTests
     public void WhenTheGameStopsAnsweringTheBotRestartsItself()
     {
         using var run = new BotRun();
-        try
-        {
-            run.Start();
-            Thread.Sleep(20000);
-            Assert.False(run.Bot.HasExited);
-            run.Game.Dispose();
-            BotRun.Eventually(() => run.Bot.HasExited, "the bot to end", 40);
-            BotRun.Eventually(() => run.Bot.Output.Split("Loaded discord config").Length == 3, "the restarted bot's output");
-        }
-        finally
-        {
-            // The restarted bot is no child of the test's: it is found by its working folder.
-            foreach (var process in Directory.GetDirectories("/proc").Where(d => new DirectoryInfo(d + "/cwd").Exists && new DirectoryInfo(d + "/cwd").LinkTarget == run.Folder))
-            {
-                System.Diagnostics.Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill();
-            }
-        }
+        run.Start();
+        Thread.Sleep(20000);
+        Assert.False(run.Bot.HasExited);
+        run.Game.Dispose();
+        BotRun.Eventually(() => run.Bot.HasExited, "the bot to end", 40);
+        BotRun.Eventually(() => run.Bot.Output.Split("Loaded discord config").Length == 3, "the restarted bot's output");
+    }
+
+    [Fact]
+    public void WithoutAutoReconnectTheBotDoesNotRestart()
+    {
+        using var run = new BotRun();
+        run.Settings["AutoReconnect"] = false;
+        run.Start();
+        Thread.Sleep(25000);
+        Assert.False(run.Bot.HasExited);
+        Assert.Single(run.Game.Output.Split("teambot logged in").Skip(1));
     }
 }
