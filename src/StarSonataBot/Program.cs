@@ -595,7 +595,7 @@ namespace StarSonataTeamBot
 
             if (msg.Message.Message.Contains(settings.FleetKickCommand))
             {
-                int index = msg.Message.Message.IndexOf("!boot") + "!boot".Length;
+                int index = msg.Message.Message.IndexOf(settings.FleetKickCommand) + settings.FleetKickCommand.Length;
                 while (index < msg.Message.Message.Length && char.IsWhiteSpace(msg.Message.Message[index]))
                 {
                     index++;

@@ -13,6 +13,7 @@ public sealed class InGameBot : IDisposable
     {
         Run.Settings["SendAlertsToTeamChat"] = true;
         Run.Settings["SpamItems"] = new System.Text.Json.Nodes.JsonArray("Hydrogen");
+        Run.Settings["FleetKickCommand"] = "!kick";
         Run.WriteFile("TeamGalaxies.json", """[{"Name":"Bob","Discord ID":"3003","Galaxies":["Alpha Prime","Beta"]}]""");
         Run.WriteFile("TeamCharacters.json", """[{"MainCharacterName":"Bob","DiscordID":2001,"AltCharacters":["BobAlt","BobTrader"]}]""");
         Run.Start();
@@ -128,7 +129,7 @@ public class InGameTests(InGameBot game) : IClassFixture<InGameBot>
         CarolHears("Team TeamBot: /squadcreate");
         CarolHears("Team Fleet has been recreated");
         Posted(1007, "Bob: Reset the team fleet");
-        Bob("!boot  Zed");
+        Bob("!kick  Zed");
         CarolHears("Team TeamBot: /squadboot Zed");
         Bob("!joinfleet");
         CarolHears("/squadinvite Bob");
