@@ -752,7 +752,14 @@ namespace StarSonataTeamBot
             string formattedMessage = isFinishedMessage ? "```diff\n+ " + messageContent + "\n```" : "```diff\n- " + messageContent + "\n```";
             if (channelToSendMessage != null)
             {
-                await channelToSendMessage.SendMessageAsync(formattedMessage);
+                try
+                {
+                    await channelToSendMessage.SendMessageAsync(formattedMessage);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Failed to post a production alert to discord: " + ex.Message);
+                }
             }
 
             if (configSettings.SendAlertsToTeamChat)

@@ -105,6 +105,21 @@ public class InGameTests(InGameBot game) : IClassFixture<InGameBot>
     }
 
     [Fact]
+    public void AProductionAlertThatDiscordCannotTakeStillReachesTeamChat()
+    {
+        using var down = new BotRun();
+        down.Settings["SendAlertsToTeamChat"] = true;
+        down.Start();
+        var heard = new List<string>();
+        down.Player(heard);
+        down.Discord.Dispose();
+        down.Game.Type("Construction of Laser finished");
+        BotRun.Eventually(() => BotRun.Has(heard, "Team TeamBot: Construction of Laser finished"), "the alert on team chat");
+        down.Bot.WaitFor("Failed to post a production alert to discord");
+        Assert.False(down.Bot.HasExited);
+    }
+
+    [Fact]
     public void UnmaintainedGalaxiesMentionTheirOwner()
     {
         Notice("Gamma is no longer maintained");
