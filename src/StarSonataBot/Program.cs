@@ -66,8 +66,8 @@ namespace StarSonataTeamBot
             ManuallyStopped,
             Ready
         }
-        private Program.EAppState AppState { get; set; } = Program.EAppState.WaitingForLogin;
-        private Program.EAppState PreStoppedState { get; set; }
+        private EAppState AppState { get; set; } = EAppState.WaitingForLogin;
+        private EAppState PreStoppedState { get; set; }
         static StarSonataApi.StarSonataApi ssApi;
         static float waitTime;
         static bool usingChatRelay;
@@ -287,8 +287,7 @@ namespace StarSonataTeamBot
 
     });
 
-            var loginTask = TryGameLoginAsync(ssApi, client, settings);
-            await loginTask;
+            await TryGameLoginAsync(ssApi, client, settings);
 
             if (settings.AutoReconnect)
             {
@@ -584,8 +583,8 @@ namespace StarSonataTeamBot
 
                 if (settings.FleetAlertsChannel != 0)
                 {
-                    string messsageToSend = msg.Message.Username + ": Reset the team fleet";
-                    await SendAlertMessageToChannel(fleetAlertsChannel, messsageToSend, settings.FleetAlertsChannel);
+                    string messageToSend = msg.Message.Username + ": Reset the team fleet";
+                    await SendAlertMessageToChannel(fleetAlertsChannel, messageToSend, settings.FleetAlertsChannel);
                 }
                 else
                 {
@@ -792,7 +791,7 @@ namespace StarSonataTeamBot
                         return;
                     }
 
-                    AppState = Program.EAppState.WaitingForLogin;
+                    AppState = EAppState.WaitingForLogin;
 
 
                     try
@@ -832,7 +831,7 @@ namespace StarSonataTeamBot
                             break;
                         }
 
-                        AppState = Program.EAppState.Ready;
+                        AppState = EAppState.Ready;
                         break;
                     }
                 }
