@@ -485,23 +485,19 @@ namespace StarSonataTeamBot
                     // Use the configured constructionBonusMax value, or 100 if there are no settings
                     double constructionBonusMax = settings?.ConstructionBonusMax ?? 100;
 
-                    // Calculate the time in minutes
-                    float minutes = (float)((manhourValue / maxWorkforceValue) * 10.0 * remainingCompletion);
-
-                    // Convert to other time units
-                    float hours = minutes / 60;
-                    float days = hours / 60;
+                    // Calculate the time in seconds
+                    float seconds = (float)((manhourValue / maxWorkforceValue) * 10.0 * remainingCompletion);
 
                     // Calculate time with construction bonus speed as a separate variable
                     float constructionBonusSpeed = (float)constructionBonusMax / 100f;
-                    float minutesWithBonus = minutes / (constructionBonusSpeed + 1);
+                    float secondsWithBonus = seconds / (constructionBonusSpeed + 1);
+                    float minutesWithBonus = secondsWithBonus / 60;
                     float hoursWithBonus = minutesWithBonus / 60;
-                    float daysWithBonus = hoursWithBonus / 60;
 
                     // Calculate remaining days, hours, and minutes
-                    int remainingDays = (int)daysWithBonus / 24;
-                    int remainingHours = (int)daysWithBonus % 24;
-                    int remainingMinutes = (int)hoursWithBonus % 60;
+                    int remainingDays = (int)hoursWithBonus / 24;
+                    int remainingHours = (int)hoursWithBonus % 24;
+                    int remainingMinutes = (int)minutesWithBonus % 60;
 
                     // Format the time string
                     string timeString = $"{remainingDays} day{(remainingDays == 1 ? "" : "s")}, {remainingHours} hour{(remainingHours == 1 ? "" : "s")}, {remainingMinutes} minute{(remainingMinutes == 1 ? "" : "s")}";
@@ -877,20 +873,20 @@ namespace StarSonataTeamBot
             try
             {
                 var storedJson = File.ReadAllText("Configuration/cyborgs.json");
-                List<UberData> stellaData = JsonConvert.DeserializeObject<List<UberData>>(storedJson);
+                List<UberData> cyborgData = JsonConvert.DeserializeObject<List<UberData>>(storedJson);
                 EmbedBuilder embedBuilder = new EmbedBuilder()
                     .WithTitle("Cyborgs")
                     .WithDescription($"Cyborg DG Locations:")
                     .WithColor(Color.Green);
 
-                if (stellaData == null || stellaData.Count == 0)
+                if (cyborgData == null || cyborgData.Count == 0)
                 {
                     await command.RespondAsync("No Cyborg Data Found", ephemeral: true);
                     return;
                 }
-                foreach (UberData stella in stellaData)
+                foreach (UberData cyborg in cyborgData)
                 {
-                    embedBuilder.AddField(stella.Name, stella.Location, true);
+                    embedBuilder.AddField(cyborg.Name, cyborg.Location, true);
                 }
                 await command.RespondAsync("Updated Cyborg Data:", embed: embedBuilder.Build(), ephemeral: true);
             }
@@ -1381,8 +1377,8 @@ namespace StarSonataTeamBot
 
         private static double ParseStatValue(string value)
         {
-            string CleanedValue = new string(value.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
-            return double.TryParse(CleanedValue, out double result) ? result : 0;
+            string cleanedValue = new string(value.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
+            return double.TryParse(cleanedValue, out double result) ? result : 0;
         }
         private void SaveData(JArray playerData)
         {
