@@ -845,6 +845,8 @@ namespace StarSonataTeamBot
 
                     await Task.Delay(TimeSpan.FromMinutes(5));
 
+                    loginSemaphore.Release();
+                    semaphoreEntered = false;
                     await TryGameLoginAsync(ssApi, discordApi, settings);
                 }
             }

@@ -17,6 +17,18 @@ public class GameConnectionTests
     }
 
     [Fact]
+    public void AfterThirtyFailedLoginsAndFiveMinutesTheLoginStartsAgain()
+    {
+        using var run = new BotRun();
+        run.Settings["GamePassword"] = "wrong";
+        run.Settings["ReconnectDelay"] = 0.001;
+        run.Settings["AutoReconnect"] = false;
+        run.Start("Finished Chat Relay Setup");
+        BotRun.Eventually(() => run.Messages(1008).Contains("Error: Login attempt 30 of 30 failed."), "thirty failed attempts", 60);
+        BotRun.Eventually(() => run.Messages(1008).Split("Error: Login attempt 1 of 30 failed.").Length == 3, "the login to start again", 360);
+    }
+
+    [Fact]
     public void AnUnknownCharacterFallsBackToTheFirst()
     {
         using var run = new BotRun();
