@@ -285,6 +285,15 @@ namespace StarSonataTeamBot
             throw;
         }
 
+        try
+        {
+            await Task.WhenAll(tasks);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Error: Something went wrong handling a game message: {ex.Message}");
+        }
+
     });
 
             await TryGameLoginAsync(ssApi, client, settings);

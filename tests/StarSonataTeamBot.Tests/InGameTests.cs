@@ -116,6 +116,8 @@ public class InGameTests(InGameBot game) : IClassFixture<InGameBot>
         down.Game.Type("Construction of Laser finished");
         BotRun.Eventually(() => BotRun.Has(heard, "Team TeamBot: Construction of Laser finished"), "the alert on team chat");
         down.Bot.WaitFor("Failed to post a production alert to discord");
+        down.Game.Type("Dan has joined your team.");
+        down.Bot.WaitFor("Error: Something went wrong handling a game message");
         Assert.False(down.Bot.HasExited);
     }
 
