@@ -374,7 +374,7 @@ namespace StarSonataTeamBot
 
                                 if (messageContent.Contains("no longer maintained"))
                                 {
-                                    messageContent = "`diff\n- " + messageContent + "\n`";
+                                    messageContent = "```diff\n- " + messageContent + "\n```";
 
                                     if (ulong.TryParse(discordID, out ulong userIDNumber))
                                     {

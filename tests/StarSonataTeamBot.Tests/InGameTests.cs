@@ -126,7 +126,7 @@ public class InGameTests(InGameBot game) : IClassFixture<InGameBot>
     {
         Notice("Gamma is no longer maintained");
         Notice("Beta is no longer maintained");
-        Posted(1004, @"<@3003> `diff\n- Beta is no longer maintained\n`");
+        Posted(1004, @"<@3003> ```diff\n- Beta is no longer maintained\n```");
         Assert.DoesNotContain("Gamma is no longer", run.Messages(1004));
     }
 
