@@ -662,13 +662,13 @@ namespace StarSonataTeamBot
                                 }
                             }
                         }
-                        else
-                        {
-                            if (msg.Message.Username != "")
-                            {
-                                ssApi.SendChatAsync($"Hey " + msg.Message.Username + ", You're not part of a squad on the list", StarSonataApi.Objects.MessageChannel.Team);
-                            }
-                        }
+                    }
+                }
+                else
+                {
+                    if (msg.Message.Username != "")
+                    {
+                        ssApi.SendChatAsync($"Hey " + msg.Message.Username + ", You're not part of a squad on the list", StarSonataApi.Objects.MessageChannel.Team);
                     }
                 }
             }

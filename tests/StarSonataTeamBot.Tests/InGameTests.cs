@@ -155,6 +155,7 @@ public class InGameTests(InGameBot game) : IClassFixture<InGameBot>
         game.Carol.SendChatAsync("!joinfleet", StarSonataApi.Objects.MessageChannel.Team).Wait();
         BotRun.Eventually(() => BotRun.Has(game.BobHeard, "/squadinvite Carol"), "Carol invited");
         run.Game.WaitFor("/squadinvite Carol");
+        BotRun.Eventually(() => BotRun.Has(game.BobHeard, "Hey Carol, You're not part of a squad on the list"), "Carol told she is on no squad");
         Assert.Equal(1, run.Game.Output.Split("/squadinvite BobAlt").Length - 1);
     }
 
