@@ -216,8 +216,9 @@ namespace StarSonataTeamBot
                         await command.DeferAsync(); // Show loading state for the user
                         var channel = (ITextChannel)command.Channel; // Get the channel where the command was used
 
-                        // Fetch messages in the channel (including the /clear command)
-                        var messages = (await channel.GetMessagesAsync(count).FlattenAsync()).Take(count);
+                        // Fetch messages in the channel (including the /clear command's own response, which is kept to edit below)
+                        var response = await command.GetOriginalResponseAsync();
+                        var messages = (await channel.GetMessagesAsync(count).FlattenAsync()).Where(m => m.Id != response.Id).Take(count);
 
                         // Batch messages in groups of 10
                         var batches = messages.Select((msg, index) => new { msg, index = index / 10 })

@@ -1,6 +1,7 @@
 // Stand-in for Discord, which can't be reached from here: not Discord. It serves only what Discord.Net asks of it
 // for this bot: a gateway over a WebSocket and the REST routes the bot calls, with one guild whose text channels
-// are given on the command line. Messages are kept per channel while it runs.
+// are given on the command line. Messages are kept per channel while it runs; an interaction answer that isn't ephemeral
+// is one of them, as in Discord.
 // Usage: DiscordServer <port> <channelId> [channelId...]
 // A user acts through its own routes: POST /user/command, POST /user/message, GET /user/channels/{id}/messages.
 using System.Net.WebSockets;
@@ -13,6 +14,8 @@ const ulong GuildId = 900;
 var messages = channelIds.ToDictionary(id => id, id => new List<JsonObject>());
 var commands = new List<JsonObject>();
 var answers = new Dictionary<string, List<JsonNode>>();
+// Where each interaction was run, and the channel message that holds its answer unless that answer is ephemeral.
+var originals = new Dictionary<string, (ulong Channel, string Id)>();
 var botUser = User(0, "TeamBot");
 GatewaySession gateway = null;
 long counter = 0;
@@ -114,26 +117,49 @@ app.MapDelete("/api/v10/channels/{id}/messages/{messageId}", (ulong id, string m
     return Results.NoContent();
 });
 
-app.MapPost("/api/v10/interactions/{id}/{token}/callback", (string token, JsonObject body) =>
+app.MapPost("/api/v10/interactions/{id}/{token}/callback", async (string token, JsonObject body) =>
 {
     lock (answers)
     {
         answers[token].Add(body["type"].GetValue<int>() == 5 ? new JsonObject { ["deferred"] = true } : body["data"].DeepClone());
     }
+    if ((((int?)body["data"]?["flags"] ?? 0) & 64) == 0)
+    {
+        var message = await Post(originals[token].Channel, botUser, (string)body["data"]?["content"], body["data"]?["embeds"]);
+        lock (answers)
+        {
+            originals[token] = (originals[token].Channel, (string)message["id"]);
+        }
+    }
     return Results.NoContent();
+});
+
+// The answer of an interaction: its channel message, gone once deleted, or for an ephemeral answer one made up here.
+app.MapGet("/api/v10/webhooks/{application}/{token}/messages/@original", (string token) =>
+{
+    var message = Original(token);
+    return message == null ? Results.NotFound(new JsonObject { ["message"] = "Unknown Message", ["code"] = 10008 }) : Results.Json(message.DeepClone());
 });
 
 app.MapPatch("/api/v10/webhooks/{application}/{token}/messages/@original", (string token, JsonObject body) =>
 {
+    var message = Original(token);
+    if (message == null)
+    {
+        return Results.NotFound(new JsonObject { ["message"] = "Unknown Message", ["code"] = 10008 });
+    }
     lock (answers)
     {
         answers[token].Add(body.DeepClone());
     }
-    body["id"] = Snowflake();
-    body["channel_id"] = channelIds[0].ToString();
-    body["author"] = botUser.DeepClone();
-    body["timestamp"] = DateTime.UtcNow.ToString("o");
-    return Results.Json(body);
+    lock (messages)
+    {
+        foreach (var field in body.Where(f => f.Key is "content" or "embeds").ToList())
+        {
+            message[field.Key] = field.Value?.DeepClone();
+        }
+        return Results.Json(message.DeepClone());
+    }
 });
 
 // How a user acts. Run a slash command: {"user": id, "name": "User", "channel": id, "command": "fusions", "options": {"amount": 2000}};
@@ -165,6 +191,7 @@ app.MapPost("/user/command", async (JsonObject body) =>
     lock (answers)
     {
         answers[token] = answer;
+        originals[token] = ((ulong)body["channel"], null);
     }
     var channelId = (ulong)body["channel"];
     await gateway.Dispatch("INTERACTION_CREATE", new JsonObject
@@ -280,6 +307,23 @@ JsonObject Guild() => new JsonObject
     ["guild_scheduled_events"] = new JsonArray(),
     ["stage_instances"] = new JsonArray()
 };
+
+JsonObject Original(string token)
+{
+    (ulong Channel, string Id) original;
+    lock (answers)
+    {
+        original = originals[token];
+    }
+    if (original.Id == null)
+    {
+        return new JsonObject { ["id"] = Snowflake(), ["channel_id"] = original.Channel.ToString(), ["author"] = botUser.DeepClone(), ["content"] = "", ["timestamp"] = DateTime.UtcNow.ToString("o") };
+    }
+    lock (messages)
+    {
+        return messages[original.Channel].FirstOrDefault(m => (string)m["id"] == original.Id);
+    }
+}
 
 // Keeps the message in its channel and tells the bot, as Discord does, with MESSAGE_CREATE.
 async Task<JsonObject> Post(ulong channelId, JsonObject author, string content, JsonNode embeds)

@@ -161,7 +161,8 @@ public class SlashCommandTests(SlashBot bot) : IClassFixture<SlashBot>
         Assert.Contains("Count must be a positive number.", run.Command("clear", new { amount = 0 }));
         Assert.Contains("Deleted 2 messages!", run.Command("clear", new { amount = 2 }));
         var left = run.Messages(1009);
-        Assert.Contains("\"one\"", left);
-        Assert.DoesNotContain("\"four\"", left);
+        Assert.Contains("\"two\"", left);
+        Assert.DoesNotContain("\"three\"", left);
+        Assert.Contains("Deleted 2 messages!", left);
     }
 }
