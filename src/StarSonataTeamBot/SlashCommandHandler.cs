@@ -434,7 +434,7 @@ namespace StarSonataTeamBot
                         Color = Color.Green
                     };
 
-                    foreach (var foundItem in matchingItems)
+                    foreach (var foundItem in matchingItems.Take(EmbedBuilder.MaxFieldCount))
                     {
                         string stats = string.Join("\n", foundItem.Statistics.Select(stat => $"{stat.Key}: {stat.Value}"));
                         embedBuilder.AddField(foundItem.Name, stats);

@@ -63,6 +63,8 @@ public class SlashCommandTests(SlashBot bot) : IClassFixture<SlashBot>
         Assert.Contains("Speed: 5%", answer);
         Assert.DoesNotContain("Beta Aug", answer);
         Assert.Contains("No matching items found.", run.Command("aug", new { name = "gamma" }));
+        run.WriteFile("augstats.json", System.Text.Json.JsonSerializer.Serialize(Enumerable.Range(1, 30).Select(i => new { Name = $"Delta {i}", Statistics = new { Speed = "1%" } })));
+        Assert.Equal(25, run.Command("aug", new { name = "delta" }).Split("Speed: 1%").Length - 1);
     }
 
     [Fact]
