@@ -606,7 +606,7 @@ namespace StarSonataTeamBot
             {
                 try
                 {
-                    await command.RespondAsync("An error occurred while listing galaxy information: " + ex.Message, ephemeral: true);
+                    await command.ModifyOriginalResponseAsync(msg => msg.Content = "An error occurred while listing galaxy information: " + ex.Message);
                 }
                 catch (Exception e)
                 {
@@ -651,7 +651,7 @@ namespace StarSonataTeamBot
             {
                 try
                 {
-                    await command.RespondAsync("An error occurred while trying to add a galaxy: " + ex.Message, ephemeral: true);
+                    await command.ModifyOriginalResponseAsync(msg => msg.Content = "An error occurred while trying to add a galaxy: " + ex.Message);
                 }
                 catch (Exception e)
                 {
@@ -694,7 +694,7 @@ namespace StarSonataTeamBot
             {
                 try
                 {
-                    await command.RespondAsync("An error occurred while trying to remove a galaxy: " + ex.Message, ephemeral: true);
+                    await command.ModifyOriginalResponseAsync(msg => msg.Content = "An error occurred while trying to remove a galaxy: " + ex.Message);
                 }
                 catch (Exception e)
                 {
@@ -732,7 +732,7 @@ namespace StarSonataTeamBot
             {
                 try
                 {
-                    await command.RespondAsync("An error occurred while trying to add an owner to the list: " + ex.Message, ephemeral: true);
+                    await command.ModifyOriginalResponseAsync(msg => msg.Content = "An error occurred while trying to add an owner to the list: " + ex.Message);
                 }
                 catch (Exception e)
                 {
@@ -1185,6 +1185,7 @@ namespace StarSonataTeamBot
             catch (Exception ex)
             {
                 Console.WriteLine("Original error: " + ex.Message);
+                await command.ModifyOriginalResponseAsync(msg => msg.Content = "An error occurred while fetching squad data " + ex.Message);
             }
         }
         private async Task ListAllGals(SocketSlashCommand command)
@@ -1271,6 +1272,7 @@ namespace StarSonataTeamBot
             {
 
                 Console.WriteLine("Something went wrong with the Add Owner command, you are seeing this to prevent a crash");
+                throw;
             }
         }
         private async Task ListOwners(SocketSlashCommand command)
@@ -1295,6 +1297,7 @@ namespace StarSonataTeamBot
             catch (Exception ex)
             {
                 Console.WriteLine("Something went wrong when listing owners " + ex.Message);
+                await command.ModifyOriginalResponseAsync(msg => msg.Content = "An error occurred while trying to list owners: " + ex.Message);
             }
         }
         private void RemoveGalaxyFromList(string owner, string galaxyName, JArray playerData)
@@ -1373,6 +1376,7 @@ namespace StarSonataTeamBot
             catch (Exception ex)
             {
                 Console.WriteLine("Something went wrong when listing galaxies " + ex.Message);
+                await command.ModifyOriginalResponseAsync(msg => msg.Content = "An error occurred while listing galaxy information: " + ex.Message);
             }
         }
 

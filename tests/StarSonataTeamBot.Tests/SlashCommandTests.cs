@@ -110,6 +110,29 @@ public class SlashCommandTests(SlashBot bot) : IClassFixture<SlashBot>
     }
 
     [Fact]
+    public void BrokenDataFilesGiveTheUserAnError()
+    {
+        var galaxies = run.ReadFile("TeamGalaxies.json");
+        var characters = run.ReadFile("TeamCharacters.json");
+        try
+        {
+            run.WriteFile("TeamGalaxies.json", "[{");
+            run.WriteFile("TeamCharacters.json", "[{");
+            Assert.Contains("An error occurred while trying to list owners: ", run.Command("owners"));
+            Assert.Contains("An error occurred while trying to add an owner to the list: ", run.Command("addowner", new { owner = "dan", discordid = "3005" }));
+            Assert.Contains("An error occurred while listing galaxy information: ", run.Command("listgals", new { owner = "bob" }));
+            Assert.Contains("An error occurred while fetching squad data ", run.Command("squad"));
+            run.WriteFile("TeamGalaxies.json", """[{"Name":"Zoe","Discord ID":"3005"}]""");
+            Assert.Contains("An error occurred while listing galaxy information: ", run.Command("listgals", new { owner = "zoe" }));
+        }
+        finally
+        {
+            run.WriteFile("TeamGalaxies.json", galaxies);
+            run.WriteFile("TeamCharacters.json", characters);
+        }
+    }
+
+    [Fact]
     public void StellasAndCyborgsAreAddedAndListed()
     {
         Assert.Contains("No Stella Data Found", run.Command("stellas"));
