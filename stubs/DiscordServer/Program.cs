@@ -188,12 +188,12 @@ app.MapPost("/user/command", async (JsonObject body) =>
     }
     var token = "interaction-" + Snowflake();
     var answer = new List<JsonNode>();
+    var channelId = (ulong)body["channel"];
     lock (answers)
     {
         answers[token] = answer;
-        originals[token] = ((ulong)body["channel"], null);
+        originals[token] = (channelId, null);
     }
-    var channelId = (ulong)body["channel"];
     await gateway.Dispatch("INTERACTION_CREATE", new JsonObject
     {
         ["id"] = Snowflake(),
